@@ -1,0 +1,10 @@
+namespace BatteryPulse {
+    /// <summary>
+    /// The popup's states, in the order PanelLayout.Next cycles them.
+    /// </summary>
+    internal enum PanelMode {
+        Hidden,
+        Summary,
+        Expanded
+    }
+}
