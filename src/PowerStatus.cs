@@ -29,13 +29,19 @@ namespace BatteryPulse {
         }
         public string Remaining {
             get {
-                // Time shows only on battery power, and −1 seconds means unknown; 5400 shows as "1
-                // ч 30 мин".
-                if (Absent || AC != 0 || Seconds < 0) return "—";
-                TimeSpan time = TimeSpan.FromSeconds(Seconds);
-                return time.TotalHours >= 1 ? (int)time.TotalHours + " ч " + time.Minutes + " мин"
-                    : time.Minutes + " мин";
+                // Time shows only on battery power.
+                return Absent || AC != 0 ? "—" : Duration(Seconds);
             }
+        }
+
+        /// <summary>
+        /// −1 seconds means unknown; 5400 shows as "1 ч 30 мин".
+        /// </summary>
+        public static string Duration(int seconds) {
+            if (seconds < 0) return "—";
+            TimeSpan time = TimeSpan.FromSeconds(seconds);
+            return time.TotalHours >= 1 ? (int)time.TotalHours + " ч " + time.Minutes + " мин"
+                : time.Minutes + " мин";
         }
     }
 }

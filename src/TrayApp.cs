@@ -13,6 +13,8 @@ namespace BatteryPulse {
             @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Themes\Personalize";
         private readonly NotifyIcon icon = new NotifyIcon();
         private readonly Dashboard dashboard = new Dashboard();
+        // Well under the 70 s within which Trend joins neighbouring samples.
+        private readonly Timer timer = new Timer { Interval = 5000 };
         private PanelMode mode = PanelMode.Hidden;
         private Point anchor;
 
@@ -22,6 +24,10 @@ namespace BatteryPulse {
             dashboard.ExitRequested += Exit;
             dashboard.ThemeRequested += ApplyTheme;
             ApplyTheme("Системная");
+            // One reading before the first popup, so that it opens filled.
+            Read();
+            timer.Tick += (sender, e) => Read();
+            timer.Start();
             icon.Icon = SystemIcons.Information;
             icon.Text = "Battery Pulse";
             // MouseEventArgs carries no screen point, so the cursor's position is the anchor.
@@ -53,7 +59,21 @@ namespace BatteryPulse {
             dashboard.Hide();
         }
 
+        internal void Read() {
+            PowerStatus status;
+            PowerStatus.GetSystemPowerStatus(out status);
+            dashboard.Set("charge", status.Charge);
+            dashboard.Set("source", status.Source);
+            dashboard.Set("time", status.Remaining);
+            dashboard.Set("runtime", status.Remaining);
+            dashboard.Set("fullRuntime", PowerStatus.Duration(status.FullSeconds));
+            dashboard.Set("supply", status.AC == 1 ? "Сеть" : status.AC == 0 ? "Аккумулятор" : "—");
+            dashboard.Set("charging", status.Flags == 255 ? "—" : (status.Flags & 8) != 0 ? "Да" : "Нет");
+            dashboard.Sample(DateTime.UtcNow, status.Percent, null);
+        }
+
         private void Exit() {
+            timer.Dispose();
             // Hiding first keeps a dead icon from lingering in the tray until the mouse passes.
             icon.Visible = false;
             icon.Dispose();

@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+
+namespace BatteryPulse {
+    /// <summary>
+    /// A sysfs tree of the test's own, which the stand-ins in stubs/ read through SYSFS_ROOT.
+    /// </summary>
+    internal sealed class SysfsTree : IDisposable {
+        private readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        internal SysfsTree() {
+            Environment.SetEnvironmentVariable("SYSFS_ROOT", root);
+        }
+
+        /// <summary>
+        /// Writes value to each path given relative to class/power_supply, such as "BAT0/status".
+        /// </summary>
+        internal SysfsTree Supply(params string[] pathsAndValues) {
+            for (int i = 0; i < pathsAndValues.Length; i += 2) {
+                string path = Path.Combine(root, "class/power_supply", pathsAndValues[i]);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, pathsAndValues[i + 1] + "\n");
+            }
+            return this;
+        }
+
+        public void Dispose() {
+            Environment.SetEnvironmentVariable("SYSFS_ROOT", null);
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+        }
+    }
+}
