@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Management;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -17,6 +18,8 @@ namespace BatteryPulse {
         private readonly Timer timer = new Timer { Interval = 5000 };
         private PanelMode mode = PanelMode.Hidden;
         private Point anchor;
+        // Null until the first reading, so that only a real change clears the power history.
+        private bool? wasCharging;
 
         internal TrayApp() {
             dashboard.ToggleRequested += Step;
@@ -24,6 +27,10 @@ namespace BatteryPulse {
             dashboard.ExitRequested += Exit;
             dashboard.ThemeRequested += ApplyTheme;
             ApplyTheme("Системная");
+            // The computer does not change while the program runs, so it is asked once.
+            ManagementBaseObject computer = First(@"root\cimv2", "Win32_ComputerSystem");
+            dashboard.Set("vendor", Text(computer, "Manufacturer"));
+            dashboard.Set("model", Text(computer, "Model"));
             // One reading before the first popup, so that it opens filled.
             Read();
             timer.Tick += (sender, e) => Read();
@@ -64,12 +71,63 @@ namespace BatteryPulse {
             PowerStatus.GetSystemPowerStatus(out status);
             dashboard.Set("charge", status.Charge);
             dashboard.Set("source", status.Source);
-            dashboard.Set("time", status.Remaining);
             dashboard.Set("runtime", status.Remaining);
             dashboard.Set("fullRuntime", PowerStatus.Duration(status.FullSeconds));
             dashboard.Set("supply", status.AC == 1 ? "Сеть" : status.AC == 0 ? "Аккумулятор" : "—");
             dashboard.Set("charging", status.Flags == 255 ? "—" : (status.Flags & 8) != 0 ? "Да" : "Нет");
-            dashboard.Sample(DateTime.UtcNow, status.Percent, null);
+
+            ManagementBaseObject battery = First(@"root\WMI", "BatteryStatus");
+            ManagementBaseObject staticData = First(@"root\WMI", "BatteryStaticData");
+            double? full = Number(First(@"root\WMI", "BatteryFullChargedCapacity"), "FullChargedCapacity");
+            double? design = Number(staticData, "DesignedCapacity"), remaining = Number(battery, "RemainingCapacity");
+            bool charging = battery != null && object.Equals(battery["Charging"], true);
+            // Rates, capacities and voltage come in milli-units: mW, mWh, mV.
+            double? rate = Number(battery, charging ? "ChargeRate" : "DischargeRate") / 1000;
+            dashboard.Set("power", Format(rate, " Вт"));
+            dashboard.Set("voltage", Format(Number(battery, "Voltage") / 1000, " В"));
+            dashboard.Set("stored", Format(remaining / 1000, " Вт·ч"));
+            dashboard.Set("full", Format(full / 1000, " Вт·ч"));
+            dashboard.Set("design", Format(design / 1000, " Вт·ч"));
+            dashboard.Set("health", full.HasValue && design > 0 ? (full.Value / design.Value).ToString("0%") : "—");
+            dashboard.Set("cycles", Text(First(@"root\WMI", "BatteryCycleCount"), "CycleCount"));
+            dashboard.Set("device", Text(staticData, "DeviceName"));
+            string toFull = charging && rate > 0 && full.HasValue && remaining.HasValue
+                ? PowerStatus.Duration((int)((full.Value - remaining.Value) * 3.6 / rate.Value)) : "—";
+            dashboard.Set("toFull", toFull);
+            dashboard.Set("timeTitle", charging ? "До полной" : "Осталось");
+            dashboard.Set("time", charging ? toFull : status.Remaining);
+            dashboard.Set("powerTitle", charging ? "Мощность зарядки" : "Расход сейчас");
+            // The power series must never join charge and discharge.
+            if (wasCharging.HasValue && wasCharging.Value != charging) dashboard.ClearPowerHistory();
+            wasCharging = charging;
+            dashboard.Sample(DateTime.UtcNow, status.Percent, rate);
+        }
+
+        /// <summary>
+        /// The first instance of a WMI class, or null when WMI lacks the class or has no instance.
+        /// </summary>
+        private static ManagementBaseObject First(string scope, string wmiClass) {
+            try {
+                using (var searcher = new ManagementObjectSearcher(scope, "SELECT * FROM " + wmiClass))
+                using (ManagementObjectCollection items = searcher.Get())
+                    foreach (ManagementBaseObject item in items) return item;
+            } catch (ManagementException) {
+            }
+            return null;
+        }
+
+        private static double? Number(ManagementBaseObject item, string property) {
+            object value = item == null ? null : item[property];
+            return value == null ? (double?)null : Convert.ToDouble(value);
+        }
+
+        private static string Text(ManagementBaseObject item, string property) {
+            object value = item == null ? null : item[property];
+            return value == null ? "—" : value.ToString().Trim();
+        }
+
+        private static string Format(double? value, string unit) {
+            return value.HasValue ? value.Value.ToString("0.0") + unit : "—";
         }
 
         private void Exit() {

@@ -4,9 +4,7 @@ namespace BatteryPulse {
     public sealed class ReadingTests {
         [Fact]
         public void ChargeAndSourceFollowTheBattery() {
-            using (var tree = new SysfsTree().Supply("AC/type", "Mains", "AC/online", "0",
-                    "BAT0/type", "Battery", "BAT0/capacity", "57", "BAT0/status", "Discharging",
-                    "BAT0/power_now", "9500000", "BAT0/energy_now", "30000000", "BAT0/energy_full", "52000000"))
+            using (var tree = SysfsTree.OnBattery())
             using (var app = new TrayApp()) {
                 Assert.Equal("57%", TrayAppTests.Text(app.Dashboard, "charge"));
                 Assert.Equal("Работа от аккумулятора", TrayAppTests.Text(app.Dashboard, "source"));
@@ -21,6 +19,32 @@ namespace BatteryPulse {
                 Assert.Equal("Сеть", TrayAppTests.Text(app.Dashboard, "supply"));
                 Assert.Equal("Да", TrayAppTests.Text(app.Dashboard, "charging"));
                 Assert.Equal("—", TrayAppTests.Text(app.Dashboard, "runtime"));
+            }
+        }
+
+        [Fact]
+        public void BatteryDetailsFollowWmiAndChargingRenamesTheTiles() {
+            using (var tree = SysfsTree.OnBattery().Supply("BAT0/voltage_now", "11400000",
+                    "BAT0/energy_full_design", "60000000", "BAT0/model_name", "Cell 7"))
+            using (var app = new TrayApp()) {
+                app.Read();
+                Assert.Equal(9.5.ToString("0.0") + " Вт", TrayAppTests.Text(app.Dashboard, "power"));
+                Assert.Equal(11.4.ToString("0.0") + " В", TrayAppTests.Text(app.Dashboard, "voltage"));
+                Assert.Equal(60.ToString("0.0") + " Вт·ч", TrayAppTests.Text(app.Dashboard, "design"));
+                Assert.Equal("87%", TrayAppTests.Text(app.Dashboard, "health"));
+                Assert.Equal("Cell 7", TrayAppTests.Text(app.Dashboard, "device"));
+                // WMI's missing cycle count leaves its field alone unfilled.
+                Assert.Equal("—", TrayAppTests.Text(app.Dashboard, "cycles"));
+                Assert.Equal("Расход сейчас", TrayAppTests.Text(app.Dashboard, "powerTitle"));
+                Assert.Equal("Мощность · 30 мин", TrayAppTests.GraphTitle(app.Dashboard));
+                tree.Supply("AC/online", "1", "BAT0/status", "Charging", "BAT0/power_now", "20000000");
+                app.Read();
+                Assert.Equal("До полной", TrayAppTests.Text(app.Dashboard, "timeTitle"));
+                Assert.Equal("1 ч 6 мин", TrayAppTests.Text(app.Dashboard, "time"));
+                Assert.Equal("1 ч 6 мин", TrayAppTests.Text(app.Dashboard, "toFull"));
+                Assert.Equal("Мощность зарядки", TrayAppTests.Text(app.Dashboard, "powerTitle"));
+                // Charging cleared the discharge samples, so one power sample is left: charge shows.
+                Assert.Equal("Заряд · 30 мин", TrayAppTests.GraphTitle(app.Dashboard));
             }
         }
 

@@ -13,6 +13,15 @@ namespace BatteryPulse {
         }
 
         /// <summary>
+        /// Mains offline and a battery at 57 %, discharging at 9.5 W with 30 of 52 Wh left.
+        /// </summary>
+        internal static SysfsTree OnBattery() {
+            return new SysfsTree().Supply("AC/type", "Mains", "AC/online", "0", "BAT0/type", "Battery",
+                "BAT0/capacity", "57", "BAT0/status", "Discharging", "BAT0/power_now", "9500000",
+                "BAT0/energy_now", "30000000", "BAT0/energy_full", "52000000");
+        }
+
+        /// <summary>
         /// Writes value to each path given relative to class/power_supply, such as "BAT0/status".
         /// </summary>
         internal SysfsTree Supply(params string[] pathsAndValues) {

@@ -16,6 +16,11 @@ namespace BatteryPulse {
             return fields[key][0].Text;
         }
 
+        internal static string GraphTitle(Dashboard dashboard) {
+            return ((Label)typeof(Dashboard).GetField("graphTitle", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(dashboard)).Text;
+        }
+
         private static Button ButtonOf(Dashboard dashboard, string caption) {
             return dashboard.Controls.OfType<Button>().First(button => button.Text == caption);
         }
