@@ -75,6 +75,8 @@ namespace BatteryPulse {
             dashboard.Set("fullRuntime", PowerStatus.Duration(status.FullSeconds));
             dashboard.Set("supply", status.AC == 1 ? "Сеть" : status.AC == 0 ? "Аккумулятор" : "—");
             dashboard.Set("charging", status.Flags == 255 ? "—" : (status.Flags & 8) != 0 ? "Да" : "Нет");
+            dashboard.Set("saver", status.Saver == 1 ? "Вкл" : "Выкл");
+            PowerScheme.Show(dashboard, status.AC == 1);
 
             ManagementBaseObject battery = First(@"root\WMI", "BatteryStatus");
             ManagementBaseObject staticData = First(@"root\WMI", "BatteryStaticData");

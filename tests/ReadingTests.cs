@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 
 namespace BatteryPulse {
@@ -45,6 +46,29 @@ namespace BatteryPulse {
                 Assert.Equal("Мощность зарядки", TrayAppTests.Text(app.Dashboard, "powerTitle"));
                 // Charging cleared the discharge samples, so one power sample is left: charge shows.
                 Assert.Equal("Заряд · 30 мин", TrayAppTests.GraphTitle(app.Dashboard));
+            }
+        }
+
+        [Fact]
+        public void PowerSavingCardFollowsTheSchemeAndSaver() {
+            string[] names = { "POWER_PLAN", "POWER_VIDEOIDLE", "POWER_STANDBYIDLE", "POWER_SAVER" };
+            string[] values = { "Сбалансированная", "5400", "0", "1" };
+            for (int i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], values[i]);
+            try {
+                using (SysfsTree.OnBattery())
+                using (var app = new TrayApp()) {
+                    Assert.Equal("Вкл", TrayAppTests.Text(app.Dashboard, "saver"));
+                    Assert.Equal("Сбалансированная", TrayAppTests.Text(app.Dashboard, "plan"));
+                    Assert.Equal("1 ч 30 мин", TrayAppTests.Text(app.Dashboard, "display"));
+                    Assert.Equal("Никогда", TrayAppTests.Text(app.Dashboard, "sleep"));
+                    // A call that fails leaves its field "—" and the others filled.
+                    Environment.SetEnvironmentVariable("POWER_PLAN", null);
+                    app.Read();
+                    Assert.Equal("—", TrayAppTests.Text(app.Dashboard, "plan"));
+                    Assert.Equal("Никогда", TrayAppTests.Text(app.Dashboard, "sleep"));
+                }
+            } finally {
+                foreach (string name in names) Environment.SetEnvironmentVariable(name, null);
             }
         }
 
