@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
+using System.Linq;
 using System.Management;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -20,6 +24,9 @@ namespace BatteryPulse {
         private Point anchor;
         // Null until the first reading, so that only a real change clears the power history.
         private bool? wasCharging;
+        // CPU time per process id at the previous reading, and when that was.
+        private Dictionary<int, TimeSpan> cpuTimes = new Dictionary<int, TimeSpan>();
+        private DateTime measuredAt;
 
         internal TrayApp() {
             dashboard.ToggleRequested += Step;
@@ -103,6 +110,40 @@ namespace BatteryPulse {
             if (wasCharging.HasValue && wasCharging.Value != charging) dashboard.ClearPowerHistory();
             wasCharging = charging;
             dashboard.Sample(DateTime.UtcNow, status.Percent, rate);
+            MeasureApps();
+        }
+
+        /// <summary>
+        /// Each app's share of all cores' time since the previous reading; the first reading has
+        /// nothing to compare with and leaves "Измеряю…".
+        /// </summary>
+        private void MeasureApps() {
+            DateTime now = DateTime.UtcNow;
+            double available = (now - measuredAt).TotalMilliseconds * Environment.ProcessorCount;
+            var times = new Dictionary<int, TimeSpan>();
+            var apps = new Dictionary<string, TimeSpan>();
+            foreach (Process process in Process.GetProcesses()) {
+                using (process) {
+                    try {
+                        TimeSpan time = process.TotalProcessorTime, before, sum;
+                        times[process.Id] = time;
+                        // A process that started since the previous reading used all its time in it.
+                        cpuTimes.TryGetValue(process.Id, out before);
+                        apps.TryGetValue(process.ProcessName, out sum);
+                        apps[process.ProcessName] = sum + time - before;
+                    } catch (Win32Exception) {
+                        // Refused its times.
+                    } catch (InvalidOperationException) {
+                        // Gone.
+                    }
+                }
+            }
+            if (measuredAt != default(DateTime)) {
+                dashboard.ShowApps(apps.Where(app => app.Value > TimeSpan.Zero).OrderByDescending(app => app.Value)
+                    .Select(app => new KeyValuePair<string, double>(app.Key, app.Value.TotalMilliseconds * 100 / available)).ToList());
+            }
+            cpuTimes = times;
+            measuredAt = now;
         }
 
         /// <summary>

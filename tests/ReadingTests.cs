@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace BatteryPulse {
@@ -70,6 +73,26 @@ namespace BatteryPulse {
             } finally {
                 foreach (string name in names) Environment.SetEnvironmentVariable(name, null);
             }
+        }
+
+        [Fact]
+        public void AppsCardShowsCpuSharesFromTheSecondReading() {
+            using (SysfsTree.OnBattery())
+            using (var app = new TrayApp()) {
+                Label[] names = Labels(app.Dashboard, "appNames"), values = Labels(app.Dashboard, "appValues");
+                Assert.Equal("Измеряю…", names[0].Text);
+                var busy = Stopwatch.StartNew();
+                while (busy.ElapsedMilliseconds < 500) {
+                }
+                app.Read();
+                int row = Array.FindIndex(names, name => name.Text == Process.GetCurrentProcess().ProcessName);
+                Assert.True(double.Parse(values[row].Text) > 0);
+            }
+        }
+
+        private static Label[] Labels(Dashboard dashboard, string field) {
+            return (Label[])typeof(Dashboard).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(dashboard);
         }
 
         [Fact]
