@@ -140,7 +140,8 @@ namespace BatteryPulse {
             }
             if (measuredAt != default(DateTime)) {
                 dashboard.ShowApps(apps.Where(app => app.Value > TimeSpan.Zero).OrderByDescending(app => app.Value)
-                    .Select(app => new KeyValuePair<string, double>(app.Key, app.Value.TotalMilliseconds * 100 / available)).ToList());
+                    .Select(app => new KeyValuePair<string, double>(app.Key, app.Value.TotalMilliseconds * 100 / available))
+                    .ToList());
             }
             cpuTimes = times;
             measuredAt = now;

@@ -27,9 +27,10 @@ namespace BatteryPulse {
         }
 
         [Fact]
-        public void BatteryDetailsFollowWmiAndChargingRenamesTheTiles() {
+        public void BatteryAndDeviceDetailsFollowWmiAndChargingRenamesTheTiles() {
             using (var tree = SysfsTree.OnBattery().Supply("BAT0/voltage_now", "11400000",
-                    "BAT0/energy_full_design", "60000000", "BAT0/model_name", "Cell 7"))
+                    "BAT0/energy_full_design", "60000000", "BAT0/model_name", "Cell 7",
+                    "../dmi/id/sys_vendor", "Maker", "../dmi/id/product_name", "Book 13"))
             using (var app = new TrayApp()) {
                 app.Read();
                 Assert.Equal(9.5.ToString("0.0") + " Вт", TrayAppTests.Text(app.Dashboard, "power"));
@@ -37,6 +38,8 @@ namespace BatteryPulse {
                 Assert.Equal(60.ToString("0.0") + " Вт·ч", TrayAppTests.Text(app.Dashboard, "design"));
                 Assert.Equal("87%", TrayAppTests.Text(app.Dashboard, "health"));
                 Assert.Equal("Cell 7", TrayAppTests.Text(app.Dashboard, "device"));
+                Assert.Equal("Maker", TrayAppTests.Text(app.Dashboard, "vendor"));
+                Assert.Equal("Book 13", TrayAppTests.Text(app.Dashboard, "model"));
                 // WMI's missing cycle count leaves its field alone unfilled.
                 Assert.Equal("—", TrayAppTests.Text(app.Dashboard, "cycles"));
                 Assert.Equal("Расход сейчас", TrayAppTests.Text(app.Dashboard, "powerTitle"));

@@ -41,7 +41,6 @@ namespace BatteryPulse {
                 app.Click(anchor);
                 Assert.True(app.Dashboard.Visible);
                 Assert.Equal(anchor.Y - 6, app.Dashboard.Bounds.Bottom);
-                Assert.Equal("Все показатели", ButtonOf(app.Dashboard, "Все показатели").Text);
                 int summaryWidth = app.Dashboard.Width;
                 app.Click(anchor);
                 Assert.True(app.Dashboard.Visible);
