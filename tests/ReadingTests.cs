@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -43,7 +42,7 @@ namespace BatteryPulse {
                 // WMI's missing cycle count leaves its field alone unfilled.
                 Assert.Equal("—", TrayAppTests.Text(app.Dashboard, "cycles"));
                 Assert.Equal("Расход сейчас", TrayAppTests.Text(app.Dashboard, "powerTitle"));
-                Assert.Equal("Мощность · 30 мин", TrayAppTests.GraphTitle(app.Dashboard));
+                Assert.Equal("Мощность · 30 мин", TrayAppTests.Private<Label>(app.Dashboard, "graphTitle").Text);
                 tree.Supply("AC/online", "1", "BAT0/status", "Charging", "BAT0/power_now", "20000000");
                 app.Read();
                 Assert.Equal("До полной", TrayAppTests.Text(app.Dashboard, "timeTitle"));
@@ -51,7 +50,7 @@ namespace BatteryPulse {
                 Assert.Equal("1 ч 6 мин", TrayAppTests.Text(app.Dashboard, "toFull"));
                 Assert.Equal("Мощность зарядки", TrayAppTests.Text(app.Dashboard, "powerTitle"));
                 // Charging cleared the discharge samples, so one power sample is left: charge shows.
-                Assert.Equal("Заряд · 30 мин", TrayAppTests.GraphTitle(app.Dashboard));
+                Assert.Equal("Заряд · 30 мин", TrayAppTests.Private<Label>(app.Dashboard, "graphTitle").Text);
             }
         }
 
@@ -82,7 +81,8 @@ namespace BatteryPulse {
         public void AppsCardShowsCpuSharesFromTheSecondReading() {
             using (SysfsTree.OnBattery())
             using (var app = new TrayApp()) {
-                Label[] names = Labels(app.Dashboard, "appNames"), values = Labels(app.Dashboard, "appValues");
+                Label[] names = TrayAppTests.Private<Label[]>(app.Dashboard, "appNames"),
+                    values = TrayAppTests.Private<Label[]>(app.Dashboard, "appValues");
                 Assert.Equal("Измеряю…", names[0].Text);
                 var busy = Stopwatch.StartNew();
                 while (busy.ElapsedMilliseconds < 500) {
@@ -91,11 +91,6 @@ namespace BatteryPulse {
                 int row = Array.FindIndex(names, name => name.Text == Process.GetCurrentProcess().ProcessName);
                 Assert.True(double.Parse(values[row].Text) > 0);
             }
-        }
-
-        private static Label[] Labels(Dashboard dashboard, string field) {
-            return (Label[])typeof(Dashboard).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)
-                .GetValue(dashboard);
         }
 
         [Fact]

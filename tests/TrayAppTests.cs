@@ -10,15 +10,15 @@ using Xunit;
 
 namespace BatteryPulse {
     public sealed class TrayAppTests {
-        internal static string Text(Dashboard dashboard, string key) {
-            var fields = (Dictionary<string, List<Label>>)typeof(Dashboard)
-                .GetField("fields", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dashboard);
-            return fields[key][0].Text;
+        /// <summary>
+        /// A private field of the Dashboard, so that tests read what its labels show.
+        /// </summary>
+        internal static T Private<T>(Dashboard dashboard, string field) {
+            return (T)typeof(Dashboard).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dashboard);
         }
 
-        internal static string GraphTitle(Dashboard dashboard) {
-            return ((Label)typeof(Dashboard).GetField("graphTitle", BindingFlags.NonPublic | BindingFlags.Instance)
-                .GetValue(dashboard)).Text;
+        internal static string Text(Dashboard dashboard, string key) {
+            return Private<Dictionary<string, List<Label>>>(dashboard, "fields")[key][0].Text;
         }
 
         private static Button ButtonOf(Dashboard dashboard, string caption) {
