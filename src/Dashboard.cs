@@ -191,21 +191,21 @@ namespace BatteryPulse {
             return Card(LabelFor(heading, 15, true));
         }
 
-        private TableLayoutPanel Card(Label h) {
+        private TableLayoutPanel Card(Label heading) {
             var panel = new TableLayoutPanel { ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
             panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55));
             panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
             panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 26));
-            h.Dock = DockStyle.Fill;
-            panel.Controls.Add(h, 0, 0);
-            panel.SetColumnSpan(h, 2);
+            heading.Dock = DockStyle.Fill;
+            panel.Controls.Add(heading, 0, 0);
+            panel.SetColumnSpan(heading, 2);
             Controls.Add(panel);
             surfaces.Add(panel);
             return panel;
         }
 
-        private void Row(TableLayoutPanel table, string key, string field) {
-            Pair(table, LabelFor(key, 13, false), Field(field, 14, true));
+        private void Row(TableLayoutPanel table, string caption, string key) {
+            Pair(table, LabelFor(caption, 13, false), Field(key, 14, true));
         }
 
         private void Pair(TableLayoutPanel table, Label left, Label right) {
@@ -247,7 +247,7 @@ namespace BatteryPulse {
             Color surface = dark ? Color.FromArgb(43, 45, 46) : Color.White;
             Color accent = dark ? Color.FromArgb(130, 234, 185) : Color.FromArgb(21, 101, 74);
             BackColor = window; ForeColor = text;
-            foreach (var surface_ in surfaces) surface_.BackColor = surface;
+            foreach (var panel in surfaces) panel.BackColor = surface;
             foreach (var button in themes) {
                 bool selected = button.Text == selectedTheme;
                 button.BackColor = selected ? accent : surface;
