@@ -72,7 +72,7 @@ namespace BatteryPulse {
 
             string[] metricNames = { "Осталось", "Расход сейчас", "Здоровье батареи", "Циклы зарядки" };
             string[] metricKeys = { "time", "power", "health", "cycles" };
-            for (int i = 0; i < 4; i++) {
+            for (int i = 0; i < metrics.Length; i++) {
                 Panel panel = new Panel();
                 metrics[i] = panel;
                 surfaces.Add(panel);
